@@ -398,16 +398,14 @@ namespace Peldevia.Rcp
             // the wait for this reply.
             m_bRcpReceivedPacket = false;
             RcpLog(bb);
-            // The result of Send is not checked, so this method returns true even when the port
-            // write fails.
             if (Sio.Instance.Send(bb.GetByteArray()) == false)
             {
+                return false;
             }
             // A delay of zero returns right after sending, with no wait for the reply.
             if (send_delay == 0) return true;
             // With Wait_PacketReceived_Flag set, the caller spins until a packet arrives, the
-            // receive timer fires with a log handler attached, or AbortRcpProtocol is called. If
-            // none of these happens, the loop does not end.
+            // receive timer fires, or AbortRcpProtocol is called.
             if (Wait_PacketReceived_Flag)
             {
                 while (m_bRcpReceivedPacket == false)
@@ -535,10 +533,11 @@ namespace Peldevia.Rcp
         private System.Timers.Timer RxCheckTimer = new System.Timers.Timer();
         /// <summary>
         /// A timeout is reported to log handlers as the two bytes 0xFF 0xFF. The waiting sender is
-        /// only released when a log handler is attached, but the timer is always stopped.
+        /// released and the timer is stopped.
         /// </summary>
         private void RxCheckTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            m_bRcpReceivedPacket = true;
             if (RcpLogEventReceived != null)
             {
                 byte[] buf = new byte[] { 0xFF, 0xFF };

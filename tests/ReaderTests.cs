@@ -172,6 +172,25 @@ namespace Peldevia.Rcp.Tests
         }
 
         [Fact]
+        public void SendBytePktOnAClosedPortReturnsFalse()
+        {
+            Assert.False(rcp.SendBytePkt(GetReaderInfo()));
+            StopReplyTimer();
+        }
+
+        [Fact]
+        public void TheReplyTimeoutReleasesASenderWithoutALogHandler()
+        {
+            rcp.RcpLogEventReceived -= OnLog;
+            Assert.True(rcp.Open());
+            rcp.Wait_PacketReceived_Flag = true;
+            Task<bool> send = Task.Run(() => rcp.SendBytePkt(NoFrame));
+
+            Assert.True(send.Wait(8000));
+            Assert.True(send.Result);
+        }
+
+        [Fact]
         public void RepliesInARowEachArriveOnceAndWhole()
         {
             byte[] first = { 0xBB, 0x01, 0x03, 0x00, 0x01, 0x00, 0x7E, 0x4B, 0x8E };
