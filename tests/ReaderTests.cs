@@ -124,7 +124,10 @@ namespace Peldevia.Rcp.Tests
             Assert.True(rcp.SendBytePkt(GetReaderInfo()));
 
             Assert.Equal(received, Next(replies, r => true));
-            Assert.NotNull(Next(logs, l => l.SequenceEqual(sent)));
+            Func<byte[], bool> either = l => l.SequenceEqual(sent) || l.SequenceEqual(received);
+            byte[][] logged = { Next(logs, either), Next(logs, either) };
+            Assert.Contains(logged, l => l != null && l.SequenceEqual(sent));
+            Assert.Contains(logged, l => l != null && l.SequenceEqual(received));
             string log = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RcpLog.txt"));
             Assert.Contains("BB 00 03 00 01 00 7E 0E 2E", log);
             Assert.Contains("BB 01 03 00 01 00 7E 4B 8E", log);
