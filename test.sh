@@ -5,8 +5,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests -nologo -v quiet
 export RCP_READER_PORT=/tmp/peldevia-reader-$$
-bash stubs/reader.sh start "$RCP_READER_PORT"
 trap 'bash stubs/reader.sh stop' EXIT
+bash stubs/reader.sh start "$RCP_READER_PORT"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 xvfb-run -a env LD_PRELOAD="$PWD/stubs/modemlines.so" mono "$runner" tests/bin/Debug/net48/Peldevia.Rcp.Tests.dll -parallel none | tee test.log
 # The runner's summary, as the plain 'N passed, N failed' line.
