@@ -33,9 +33,13 @@ namespace Peldevia.Driver
             }
         }
 
+        private string PortAndRate
+        {
+            get { return mSioConfig.Port + ", " + mSioConfig.Baud + " bps: "; }
+        }
+
         public bool Open()
         {
-            string status = mSioConfig.Port + ", " + mSioConfig.Baud + " bps: ";
             try
             {
                 m_port = new SerialPort(mSioConfig.Port, mSioConfig.Baud, Parity.None, 8, StopBits.One);
@@ -45,10 +49,10 @@ namespace Peldevia.Driver
             catch (Exception ex)
             {
                 m_port = null;
-                strConnectionStatus = status + ex.Message;
+                strConnectionStatus = PortAndRate + ex.Message;
                 return false;
             }
-            strConnectionStatus = status + "opened";
+            strConnectionStatus = PortAndRate + "opened";
             m_bReading = true;
             m_readThread = new Thread(ReadLoop);
             m_readThread.IsBackground = true;
@@ -76,10 +80,10 @@ namespace Peldevia.Driver
                 {
                     return;
                 }
+                if (n == 0 || DataReceived == null) continue;
                 byte[] data = new byte[n];
                 Array.Copy(buf, data, n);
-                if (n > 0 && DataReceived != null)
-                    DataReceived(this, new byteEventArg(data));
+                DataReceived(this, new byteEventArg(data));
             }
         }
 
@@ -91,7 +95,7 @@ namespace Peldevia.Driver
                 m_readThread.Join();
             m_port.Close();
             m_port = null;
-            strConnectionStatus = mSioConfig.Port + ", " + mSioConfig.Baud + " bps: closed";
+            strConnectionStatus = PortAndRate + "closed";
             if (EventPortClosed != null)
                 EventPortClosed(this, new StringEventArg(mSioConfig.Port));
         }

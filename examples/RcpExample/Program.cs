@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using Peldevia.Driver;
 
 namespace Peldevia.Rcp.Example
 {
@@ -21,7 +20,7 @@ namespace Peldevia.Rcp.Example
                 return 0;
             }
 
-            byte[] bytes = new byte[0];
+            byte[] bytes;
             try
             {
                 bytes = args.Select(a => byte.Parse(a, NumberStyles.HexNumber)).ToArray();
