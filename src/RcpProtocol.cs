@@ -476,8 +476,8 @@ namespace Peldevia.Rcp
                 m_oByteRxPkt.Append(tmpArray.GetByteArray());
             }
 
-            // 최소한 패킷 하나를 만들 수 있는지 확인하기 위해 byte리스트의 길이가 SPEC보다 김.
-            while (m_oByteRxPkt.Length > 8)
+            // 최소한 패킷 하나를 만들 수 있는지 확인하기 위해 byte리스트의 길이가 SPEC 이상임.
+            while (m_oByteRxPkt.Length >= 8)
             {
                 // 바이트 리스트에서 패킷을 분리하여 바이트 배열을 생성함.
                 int parLen = (m_oByteRxPkt.GetAt(3) << 8) + m_oByteRxPkt.GetAt(4);
