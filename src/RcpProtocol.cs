@@ -350,10 +350,10 @@ namespace Peldevia.Rcp
 
             bb.Append(PREAMBLE); // 0xBB Indicates start of a command.
 
-            bb.Append((byte)nMsg); // All commands from host : RCP_MSG_CMD  = 0x00, 
+            bb.Append(nMsg); // All commands from host : RCP_MSG_CMD  = 0x00, 
             // numbers after them are invalid to host.
 
-            bb.Append((byte)nCmd); // Command type.
+            bb.Append(nCmd); // Command type.
             // The length is written as two bytes, which the receiver reads high byte first.
             // Argument arrays longer than 65535 bytes would wrap when cast to ushort.
             bb.Append(nLen);        // The Length of 'Par' part.
@@ -541,7 +541,6 @@ namespace Peldevia.Rcp
             if (RcpLogEventReceived != null)
             {
                 byte[] buf = new byte[] { 0xFF, 0xFF };
-                m_bRcpReceivedPacket = true;
                 this.RxCheckTimer.Stop();
 
                 // general packet
