@@ -573,46 +573,46 @@ namespace Peldevia.Rcp
         public event EventHandler<byteEventArg> RxRspParsed;
         public void RcpLog(ByteBuilder bb)
         {
-            byte[] strVal = bb.GetByteArray();
+            byte[] pkt = bb.GetByteArray();
 
-            Peldevia.Driver.Logger.Instance.LogWriteLine(strVal);
+            Peldevia.Driver.Logger.Instance.LogWriteLine(pkt);
 
             // Handlers run on the thread pool through BeginInvoke, so they may run out of order
             // and at the same time as the receive loop.
             if (RcpLogEventReceived != null)
-                RcpLogEventReceived.BeginInvoke(this, new byteEventArg(strVal), null, null);
+                RcpLogEventReceived.BeginInvoke(this, new byteEventArg(pkt), null, null);
         }       
 
         public void ParseMsgRspType(ByteBuilder bb)
         {
-            byte[] strVal = bb.GetByteArray();
+            byte[] pkt = bb.GetByteArray();
 
-            int cmd = strVal[2];
-            int length = (strVal[3] << 8) + strVal[4];
+            int cmd = pkt[2];
+            int length = (pkt[3] << 8) + pkt[4];
             switch (cmd)
             {              
                 case RCP_CMD_SET_DOWNLOAD:
                     if (RxRspParsed != null)
-                        RxRspParsed.BeginInvoke(this, new byteEventArg(strVal), null, null);
+                        RxRspParsed.BeginInvoke(this, new byteEventArg(pkt), null, null);
                     break;
                 // RCP_CMD_SET_DUMP and RCP_CMD_ISP_DUMP share the value 0xB3, so both responses
                 // end up here.
                 case RCP_CMD_SET_DUMP:
                     if (RxRspParsed != null)
-                        RxRspParsed.BeginInvoke(this, new byteEventArg(strVal), null, null);
+                        RxRspParsed.BeginInvoke(this, new byteEventArg(pkt), null, null);
                     // The copy is limited by the declared length, the 16 byte dump buffer, and the
                     // bytes actually present after the 5 byte header. Example: length 20 in a 27
                     // byte packet copies 16 bytes.
-                    int dumpLen = Math.Min(length, Math.Min(dump_data.Length, strVal.Length - 5));
+                    int dumpLen = Math.Min(length, Math.Min(dump_data.Length, pkt.Length - 5));
                     for (int i = 0; i < dumpLen; i++)
                     {
-                        dump_data[i] = strVal[i + 5];
+                        dump_data[i] = pkt[i + 5];
                     }
                     
                     break;               
                 default:
                     if (RxRspParsed != null)
-                        RxRspParsed.BeginInvoke(this, new byteEventArg(strVal), null, null);
+                        RxRspParsed.BeginInvoke(this, new byteEventArg(pkt), null, null);
                     break;                
             }
         }
