@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.Threading;
 using Peldevia.Helper;
+using Peldevia.Rcp;
 
 namespace Peldevia.Stubs
 {
@@ -28,7 +29,7 @@ namespace Peldevia.Stubs
             while ((n = input.Read(buf, 0, buf.Length)) > 0)
             {
                 for (int i = 0; i < n; i++)
-                    if (rx.Length > 0 || buf[i] == 0xBB)
+                    if (rx.Length > 0 || buf[i] == RcpProtocol.PREAMBLE)
                         rx.Append(buf[i]);
                 while (rx.Length >= 8)
                 {
@@ -38,10 +39,10 @@ namespace Peldevia.Stubs
                     ushort crc = (ushort)((rx.GetAt(len + 6) << 8) + rx.GetAt(len + 7));
                     byte[] rest = rx.GetByteArray(len + 8, rx.Length - len - 8);
                     rx.Clear();
-                    int start = Array.IndexOf(rest, (byte)0xBB);
+                    int start = Array.IndexOf(rest, RcpProtocol.PREAMBLE);
                     if (start >= 0)
                         rx.Append(new ByteBuilder(rest).GetByteArray(start, rest.Length - start));
-                    if (frame[len + 5] == 0x7E && CRCCalculator.Cal_CRC16(frame) == crc && frame[1] == 0)
+                    if (frame[len + 5] == RcpProtocol.ENDMARK && CRCCalculator.Cal_CRC16(frame) == crc && frame[1] == RcpProtocol.RCP_MSG_CMD)
                         Answer(frame[2], new ByteBuilder(frame).GetByteArray(5, len));
                 }
             }
@@ -51,10 +52,10 @@ namespace Peldevia.Stubs
         {
             lock (outputLock)
             {
-                if (cmd == 0x37)
+                if (cmd == RcpProtocol.RCP_CMD_STOP_AUTO_READ_EX)
                     notifying = false;
-                Write(1, cmd, args.Length > 0 ? args : new byte[] { 0x00 });
-                if (cmd == 0x36)
+                Write(RcpProtocol.RCP_MSG_RSP, cmd, args.Length > 0 ? args : new byte[] { 0x00 });
+                if (cmd == RcpProtocol.RCP_CMD_STRT_AUTO_READ_EX)
                     notifying = true;
             }
         }
@@ -64,19 +65,19 @@ namespace Peldevia.Stubs
             lock (outputLock)
             {
                 if (notifying)
-                    Write(2, 0x22, new byte[] { ++notificationCount });
+                    Write(RcpProtocol.RCP_MSG_NOTI, RcpProtocol.RCP_CMD_READ_C_UII, new byte[] { ++notificationCount });
             }
         }
 
         private static void Write(byte type, byte cmd, byte[] args)
         {
             ByteBuilder bb = new ByteBuilder();
-            bb.Append((byte)0xBB);
+            bb.Append(RcpProtocol.PREAMBLE);
             bb.Append(type);
             bb.Append(cmd);
             bb.Append((ushort)args.Length);
             bb.Append(args);
-            bb.Append((byte)0x7E);
+            bb.Append(RcpProtocol.ENDMARK);
             bb.Append(CRCCalculator.Cal_CRC16(bb.GetByteArray()));
             output.Write(bb.GetByteArray(), 0, bb.Length);
             output.Flush();
